@@ -121,7 +121,62 @@ namespace Modular.EmbeddedAdministration.Tests
 			}
 		}
 
+		[Fact]
+		public void Connector_ReadsReplySplitAcrossPackets()
+		{
+			int port = ServeOnce((reader, writer) =>
+			{
+				writer.Write("a\r\nb\r\nc\r\n");
+				reader.ReadLine();
+				writer.Write("OK\r\n");
+				reader.ReadLine();
+				writer.Write("echo\r\n");
+				Thread.Sleep(50);
+				writer.Write("sum\r\n");
+				reader.ReadLine();
+			});
+			using (RemoteServiceConnector connector = new RemoteServiceConnector { PortNumber = port })
+			{
+				connector.Connect();
+
+				Assert.Equal("echo\r\nsum", connector.ListCmdlets());
+			}
+		}
+
+		[Fact]
+		public void Connector_ServiceClosingAfterPin_ThrowsIOException()
+		{
+			int port = ServeOnce((reader, writer) =>
+			{
+				writer.Write("a\r\nb\r\nc\r\n");
+				reader.ReadLine();
+			});
+			using (RemoteServiceConnector connector = new RemoteServiceConnector { PortNumber = port })
+			{
+				Assert.Equal("Connection error. Incorrect pin code.", Assert.Throws<IOException>(() => connector.Connect()).Message);
+				Assert.False(connector.IsConnected);
+			}
+		}
+
 		#endregion
+
+		/// <summary>
+		/// Serves one client on a free port with the given script, for replies the stand-in never gives.
+		/// </summary>
+		private static int ServeOnce(Action<StreamReader, StreamWriter> script)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				{
+					script(new StreamReader(client.GetStream()), new StreamWriter(client.GetStream()) { AutoFlush = true });
+				}
+				listener.Stop();
+			}) { IsBackground = true }.Start();
+			return ((IPEndPoint)listener.LocalEndpoint).Port;
+		}
 
 		private static string RunShell(string input, params string[] args)
 		{

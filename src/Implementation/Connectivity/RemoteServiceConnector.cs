@@ -102,8 +102,8 @@ namespace Modular.EmbeddedAdministration.Implementation.Connectivity
 		{
 			string response = ExecuteCommand(string.Format("PIN {0}", _pinCode));
 			// Any reply not starting with "Error" (case-insensitive) counts as success, including
-			// an empty reply.
-			return !response.StartsWith("Error", StringComparison.InvariantCultureIgnoreCase);
+			// an empty reply; no reply at all (the connection closed) counts as failure.
+			return response != null && !response.StartsWith("Error", StringComparison.InvariantCultureIgnoreCase);
 		}
 
 		public void Disconnect()
@@ -225,9 +225,9 @@ namespace Modular.EmbeddedAdministration.Implementation.Connectivity
 
 			// Read response
 			string response = _reader.ReadLine();
-			// Peek only sees data already buffered or arrived, so a reply split across slow
-			// packets may be cut short and its tail read as the next reply.
-			while (_reader.Peek() >= 0)
+			// Peek only sees data already buffered, so the socket is also polled: the reply ends
+			// once no more of it arrives within a quarter of a second.
+			while (_reader.Peek() >= 0 || _tcpClient.Client.Poll(250000, SelectMode.SelectRead) && _stream.DataAvailable)
 			{
 				response += "\r\n" + _reader.ReadLine();
 			}
